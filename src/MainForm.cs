@@ -67,7 +67,9 @@ public sealed class MainForm : Form
         // fields they assign.
         SwitchTab(true);
         // The task is discarded so the constructor returns at once. The ID label shows
-        // "Aguardando..." until the load finishes.
+        // "Aguardando..." until the load finishes. The handle must exist first, because the load
+        // ends in Invoke.
+        _ = Handle;
         _ = LoadDataAsync();
     }
 
