@@ -9,14 +9,12 @@ namespace MiroVio;
 /// </summary>
 public static class DeviceHelper
 {
-    private static readonly Random Rng = new();
-
     /// <summary>Creates and saves a 9-digit ID on first use, then always returns the saved one.</summary>
     public static string GetOrCreateDeviceId(AppConfig cfg)
     {
         if (string.IsNullOrEmpty(cfg.DeviceId))
         {
-            lock (Rng) cfg.DeviceId = Rng.Next(100_000_000, 1_000_000_000).ToString();
+            cfg.DeviceId = new Random().Next(100_000_000, 1_000_000_000).ToString();
             AppConfig.Save(cfg);
         }
         return cfg.DeviceId;
