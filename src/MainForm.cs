@@ -117,7 +117,8 @@ public sealed class MainForm : Form
     {
         try
         {
-            using var stream = typeof(MainForm).Assembly.GetManifestResourceStream(resourceName);
+            // The stream stays open, because the image reads from it for as long as it lives.
+            var stream = typeof(MainForm).Assembly.GetManifestResourceStream(resourceName);
             return stream != null ? Image.FromStream(stream) : null;
         }
         catch
@@ -432,6 +433,9 @@ public sealed class MainForm : Form
 
         Invoke(() =>
         {
+            // A logout, reset or new login while the request was out has replaced the saved
+            // session, and this reply belongs to the old one.
+            if (AppConfig.Load().SessionToken != cfg.SessionToken) return;
             if (!ok)
             {
                 _lblLoggedDot.ForeColor = Color.OrangeRed;
