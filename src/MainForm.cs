@@ -569,7 +569,7 @@ public sealed class MainForm : Form
             FormBorderStyle = FormBorderStyle.FixedDialog,
             MaximizeBox = false,
             MinimizeBox = false,
-            BackColor = Color.FromArgb(22, 27, 34),
+            BackColor = BgCard,
             ForeColor = Color.White,
             Font = new Font("Segoe UI", 9.5f)
         };
@@ -579,7 +579,7 @@ public sealed class MainForm : Form
         {
             Location = new Point(14, 42), Size = new Size(330, 28),
             UseSystemPasswordChar = true,
-            BackColor = Color.FromArgb(28, 36, 48), ForeColor = Color.White,
+            BackColor = BgInput, ForeColor = Color.White,
             BorderStyle = BorderStyle.FixedSingle,
             Font = new Font("Segoe UI", 10.5f)
         };
@@ -587,7 +587,7 @@ public sealed class MainForm : Form
         {
             Text = "Entrar", Location = new Point(196, 82), Size = new Size(148, 32),
             FlatStyle = FlatStyle.Flat,
-            BackColor = Color.FromArgb(0, 112, 204), ForeColor = Color.White,
+            BackColor = Accent, ForeColor = Color.White,
             DialogResult = DialogResult.OK
         };
         btn.FlatAppearance.BorderSize = 0;
@@ -596,7 +596,7 @@ public sealed class MainForm : Form
         {
             Text = "Cancelar", Location = new Point(40, 82), Size = new Size(148, 32),
             FlatStyle = FlatStyle.Flat,
-            BackColor = Color.FromArgb(28, 36, 48), ForeColor = Color.White,
+            BackColor = BgInput, ForeColor = Color.White,
             DialogResult = DialogResult.Cancel
         };
         btnCancel.FlatAppearance.BorderSize = 0;
@@ -812,7 +812,7 @@ public sealed class MainForm : Form
         var t = new TextBox
         {
             Location = new Point(x, y), Size = new Size(w, 30),
-            BackColor = Color.FromArgb(28, 36, 48),
+            BackColor = BgInput,
             ForeColor = Color.White,
             BorderStyle = BorderStyle.FixedSingle,
             Font = new Font("Segoe UI", 10.5f),
