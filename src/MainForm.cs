@@ -191,11 +191,10 @@ public sealed class MainForm : Form
         _btnStart.FlatAppearance.BorderSize = 0;
         _btnStart.Click += async (_, _) => await SetupEngineAsync();
 
-        var divider = MkPanel(_panThis, 16, 54, 428, 1, Color.FromArgb(35, 45, 62));
+        MkPanel(_panThis, 16, 54, 428, 1, Color.FromArgb(35, 45, 62));
 
         // Register panel
-        _panRegister = MkPanel(0, 60, 460, 300, Color.Transparent);
-        _panRegister.BackColor = BgCard;
+        _panRegister = MkPanel(0, 60, 460, 300, BgCard);
 
         MkLabel(_panRegister, "E-mail para acesso", 16, 8,
             new Font("Segoe UI", 8.5f), TextHint);
@@ -220,8 +219,7 @@ public sealed class MainForm : Form
         _panThis.Controls.Add(_panRegister);
 
         // Logged panel
-        _panLogged = MkPanel(0, 60, 460, 300, Color.Transparent);
-        _panLogged.BackColor = BgCard;
+        _panLogged = MkPanel(0, 60, 460, 300, BgCard);
         _panLogged.Visible = false;
 
         MkLabel(_panLogged, "COMPUTADOR CADASTRADO", 16, 12,
@@ -781,10 +779,6 @@ public sealed class MainForm : Form
         parent.Controls.Add(l);
         return l;
     }
-
-    private static Label MkLabel(Panel parent, string text, Panel unused,
-        int x, int y, Font font, Color fore)
-        => MkLabel((Control)parent, text, x, y, font, fore);
 
     /// <summary>
     /// Flat, borderless and with a hand cursor. Callers override font and colors after creation.
