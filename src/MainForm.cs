@@ -365,10 +365,10 @@ public sealed class MainForm : Form
         });
 
         // Start heartbeat if already logged
-        var cfg2 = AppConfig.Load();
+        var savedCfg = AppConfig.Load();
         // Back on the UI thread after the worker, so the WinForms timer is created there. One tick
         // runs at once so the status does not wait a full minute.
-        if (cfg2.Registered && !string.IsNullOrEmpty(cfg2.SessionToken))
+        if (savedCfg.Registered && !string.IsNullOrEmpty(savedCfg.SessionToken))
         {
             StartHeartbeat();
             _ = HeartbeatTickAsync();
